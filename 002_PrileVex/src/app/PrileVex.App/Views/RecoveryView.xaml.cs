@@ -3,6 +3,7 @@ using System.Windows.Controls;
 
 using PrileVex.App.Models;
 using PrileVex.App.Resources;
+using PrileVex.App.Services;
 
 namespace PrileVex.App.Views;
 
