@@ -24,6 +24,8 @@ public sealed class Banc : IAsyncDisposable
     public static async Task<Banc> DemarrerAsync()
     {
         var banc = new Banc();
+        // Sous Windows LocalApplicationData existe toujours ; sous Linux il faut le creer.
+        Directory.CreateDirectory(Path.Combine(banc.Home, ".local", "share"));
         Environment.SetEnvironmentVariable("HOME", banc.Home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
