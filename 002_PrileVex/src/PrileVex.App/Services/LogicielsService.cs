@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text;
 using Microsoft.Win32;
 using PrileVex.App.Resources;
@@ -119,5 +118,6 @@ public class LogicielsService
         File.WriteAllText(cheminFichierHtml, sb.ToString(), new UTF8Encoding(false));
     }
 
-    private static string E(string s) => WebUtility.HtmlEncode(s ?? "");
+    private static string E(string s)
+        => (s ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
 }
