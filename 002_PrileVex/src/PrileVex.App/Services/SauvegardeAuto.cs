@@ -50,6 +50,7 @@ public static class SauvegardeAuto
         Journaliser(string.Format(resultat.Success ? Strings.SrvAutoJournalOk : Strings.SrvAutoJournalPartielle, resume));
     }
 
+    /// <summary>Une ligne datee par execution dans auto.log.</summary>
     private static void Journaliser(string message)
     {
         try
@@ -58,7 +59,7 @@ public static class SauvegardeAuto
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "PrileVex");
             Directory.CreateDirectory(dossier);
-            File.AppendAllText(Path.Combine(dossier, "auto.log"), $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {message}{Environment.NewLine}");
+            File.AppendAllText(Path.Combine(dossier, "auto.log"), $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {message.ReplaceLineEndings(" | ")}{Environment.NewLine}");
         }
         catch { /* journal non critique */ }
     }
