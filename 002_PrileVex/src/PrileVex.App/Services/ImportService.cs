@@ -197,9 +197,7 @@ public class ImportService
     /// <summary>CSV importable par les navigateurs (name,url,username,password), sur le Bureau.</summary>
     private static string EcrireCsv(List<Identifiant> identifiants)
     {
-        string bureau = Environment.GetFolderPath(Environment.SpecialFolder.Desktop, Environment.SpecialFolderOption.DoNotVerify);
-        Directory.CreateDirectory(bureau);
-        string chemin = Path.Combine(bureau, "PrileVex-MotsDePasse.csv");
+        string chemin = Path.Combine(RenveraEngine.Bureau(), "PrileVex-MotsDePasse.csv");
         var sb = new System.Text.StringBuilder("name,url,username,password\n");
         foreach (var id in identifiants)
         {

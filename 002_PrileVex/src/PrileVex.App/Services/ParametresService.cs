@@ -13,6 +13,14 @@ public class ParametresAuto
     public string RefreshToken { get; set; } = "";
     public string FekBase64 { get; set; } = "";
     public string DerniereSauvegarde { get; set; } = "";
+
+    /// <summary>Dossiers a sauvegarder, sinon l'ancien dossier unique ; vide s'il n'y en a aucun.</summary>
+    public List<string> DossiersEffectifs()
+    {
+        if ((DossiersASauvegarder?.Count ?? 0) == 0 && !string.IsNullOrWhiteSpace(DossierSauvegarde))
+            return new List<string> { DossierSauvegarde };
+        return DossiersASauvegarder ?? new List<string>();
+    }
 }
 
 /// <summary>Persistance locale des parametres (parametres.json dans AppData).</summary>

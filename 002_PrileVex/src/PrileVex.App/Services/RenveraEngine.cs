@@ -584,10 +584,7 @@ public class RenveraEngine : IRenveraEngine
 
     public async Task<ToutResult> BackupToutAsync(Session session, IProgress<BackupProgress> progressFichiers = null, IProgress<string> progressEtape = null)
     {
-        var parametres = ParametresService.Charger() ?? new ParametresAuto();
-        var dossiers = parametres.DossiersASauvegarder ?? new List<string>();
-        if (dossiers.Count == 0 && !string.IsNullOrWhiteSpace(parametres.DossierSauvegarde))
-            dossiers = new List<string> { parametres.DossierSauvegarde };
+        var dossiers = (ParametresService.Charger() ?? new ParametresAuto()).DossiersEffectifs();
         if (dossiers.Count == 0)
             return new ToutResult(false, null, Strings.SrvToutAucunDossier);
 
@@ -744,8 +741,8 @@ public class RenveraEngine : IRenveraEngine
     private static string Empreinte(string cheminRelatif)
         => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(cheminRelatif)));
 
-    /// <summary>Bureau de l'utilisateur, cree s'il manque.</summary>
-    private static string Bureau()
+    /// <summary>Bureau de l'utilisateur, cree s'il manque : rapports et CSV des restaurations.</summary>
+    internal static string Bureau()
     {
         string bureau = Environment.GetFolderPath(Environment.SpecialFolder.Desktop, Environment.SpecialFolderOption.DoNotVerify);
         Directory.CreateDirectory(bureau);

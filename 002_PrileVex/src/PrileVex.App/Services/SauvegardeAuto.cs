@@ -16,7 +16,7 @@ public static class SauvegardeAuto
             Journaliser(Strings.SrvAutoInactif);
             return;
         }
-        if ((parametres.DossiersASauvegarder?.Count ?? 0) == 0 && string.IsNullOrWhiteSpace(parametres.DossierSauvegarde))
+        if (parametres.DossiersEffectifs().Count == 0)
         {
             Journaliser(Strings.SrvAutoAucunDossier);
             return;
