@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Microsoft.Data.Sqlite;
 using PCVault.Core.Crypto;
 using PrileVex.App.Models;
 using PrileVex.App.Resources;
@@ -41,6 +42,21 @@ public class ModulesTests
             """);
     }
 
+    private static void FavorisFirefox(Banc banc)
+    {
+        string profil = Directory.CreateDirectory(Path.Combine(banc.Home, ".config", "Mozilla", "Firefox", "Profiles", "abc.default")).FullName;
+        using var conn = new SqliteConnection($"Data Source={Path.Combine(profil, "places.sqlite")};Pooling=False");
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = """
+            CREATE TABLE moz_places (id INTEGER PRIMARY KEY, url TEXT);
+            CREATE TABLE moz_bookmarks (id INTEGER PRIMARY KEY, type INTEGER, fk INTEGER, parent INTEGER, position INTEGER, title TEXT);
+            INSERT INTO moz_places VALUES (10, 'https://meteo.example/');
+            INSERT INTO moz_bookmarks VALUES (1, 2, NULL, 0, 0, ''), (3, 2, NULL, 1, 0, 'toolbar'), (20, 1, 10, 3, 0, 'Meteo');
+            """;
+        cmd.ExecuteNonQuery();
+    }
+
     [Fact]
     public async Task Favoris_SauvegardePuisFichierHtmlSurLeBureau()
     {
@@ -52,19 +68,23 @@ public class ModulesTests
         Assert.Equal(Strings.SrvFavorisAucunDansCoffre, (await moteur.RestoreFavorisAsync(session)).ErrorMessage);
 
         FavorisChrome(banc);
+        FavorisFirefox(banc);
         var sauvegarde = await moteur.BackupFavorisAsync(session);
         Assert.True(sauvegarde.Success, sauvegarde.ErrorMessage);
-        Assert.Equal(3, sauvegarde.NbFavoris);
+        Assert.Equal(4, sauvegarde.NbFavoris);
+        // La copie de places.sqlite est relachee (sous Windows, sinon elle ne peut pas etre supprimee).
+        Assert.DoesNotContain(Directory.GetFiles("/proc/self/fd"), fd => new FileInfo(fd).LinkTarget?.Contains("prilevex_places_") == true);
 
         var restauration = await moteur.RestoreFavorisAsync(session, PcIdService.GetOuCreerDeviceId());
         Assert.True(restauration.Success, restauration.ErrorMessage);
-        Assert.Equal(3, restauration.NbFavoris);
+        Assert.Equal(4, restauration.NbFavoris);
         Assert.Equal(banc.Bureau, Path.GetDirectoryName(restauration.CheminHtml));
         string html = File.ReadAllText(restauration.CheminHtml);
         Assert.StartsWith("<!DOCTYPE NETSCAPE-Bookmark-file-1>", html);
         Assert.True(html.IndexOf("<H3>Banques</H3>") < html.IndexOf("HREF=\"https://banque.example/\">Ma banque</A>"));
         Assert.True(html.IndexOf("<H3>Recettes</H3>") < html.IndexOf("HREF=\"https://cuisine.example/tarte\">Tarte</A>"));
         Assert.Contains("HREF=\"https://impots.example/\">Impots</A>", html);
+        Assert.Contains("HREF=\"https://meteo.example/\">Meteo</A>", html);
     }
 
     [Fact]

@@ -22,6 +22,7 @@ namespace PrileVex.App
             if (e.Args.Contains("--auto"))
             {
                 ShutdownMode = ShutdownMode.OnExplicitShutdown;
+                StartupUri = null;
                 LancerSauvegardeSilencieuse();
                 return;
             }

@@ -183,7 +183,7 @@ public class FavorisService
             var noeudsIndex = new Dictionary<long, NoeudFavori>();
             var parents = new Dictionary<long, long>();
             var ordre = new List<long>();
-            using (var conn = new SqliteConnection($"Data Source={tempCopy};Mode=ReadOnly"))
+            using (var conn = new SqliteConnection($"Data Source={tempCopy};Mode=ReadOnly;Pooling=False"))
             {
                 conn.Open();
                 using var cmd = conn.CreateCommand();
