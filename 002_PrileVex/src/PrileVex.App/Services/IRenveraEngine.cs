@@ -42,15 +42,15 @@ public interface IRenveraEngine
     // Liste les coffres que d'autres comptes partagent avec cet utilisateur.
     Task<List<CoffrePartage>> ListerCoffresPartagesAsync(Session session);
 
-    // Module 2 - Favoris navigateurs.
+    // Module Favoris navigateurs.
     Task<FavorisResult> BackupFavorisAsync(Session session);
     Task<FavorisResult> RestoreFavorisAsync(Session session, string deviceIdSource = null);
 
-    // Module 3 - Logiciels & raccourcis.
+    // Module Logiciels & raccourcis.
     Task<LogicielsResult> BackupLogicielsAsync(Session session);
     Task<LogicielsResult> RestoreLogicielsAsync(Session session, string deviceIdSource = null);
 
-    // Module 1 - Mots de passe.
+    // Module Mots de passe.
     Task<string> BackupMotsDePasseAsync(Session session);
     Task<ResultatMdp> RestoreMotsDePasseAsync(Session session, string deviceIdSource = null);
 

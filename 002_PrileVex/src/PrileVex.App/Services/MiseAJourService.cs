@@ -83,8 +83,8 @@ public static class MiseAJourService
 
     private static Version VersionActuelle()
     {
-        var assembly = Assembly.GetExecutingAssembly().GetName().Version ?? new Version(0, 0, 0);
-        return new Version(assembly.Major, assembly.Minor, Math.Max(assembly.Build, 0));
+        var versionAssembly = Assembly.GetExecutingAssembly().GetName().Version ?? new Version(0, 0, 0);
+        return new Version(versionAssembly.Major, versionAssembly.Minor, Math.Max(versionAssembly.Build, 0));
     }
 
     private static async Task<MiseAJourInfo?> RecupererInfoAsync()

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 
+using PCVault.Core.Crypto;
 using PrileVex.App.Models;
 using PrileVex.App.Resources;
 using PrileVex.App.Services;
@@ -81,7 +82,7 @@ public partial class RecoveryView : UserControl
         }
 
         string[] words = phrase.Split(new[] { ' ', '\t', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
-        if (words.Length != 12)
+        if (words.Length != Bip39.WordCount)
         {
             ShowError(string.Format(Strings.RecoveryErreurPhrase, words.Length));
             return;
